@@ -15,7 +15,7 @@ public sealed class ReplayClient : IDisposable
     public async Task<UploadResult> SendAsync(Connection connection, Report report, CancellationToken token)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, connection.Endpoint)
-        { Content = JsonContent.Create(report, options: JsonFiles.Format) };
+        { Content = JsonContent.Create(report with { Player = Connection.Name(report, connection.Label) }, options: JsonFiles.Format) };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", connection.Key);
         // After 12 seconds the send is cancelled and throws.
         using var response = await _http.SendAsync(request, token);
@@ -27,8 +27,7 @@ public sealed class ReplayClient : IDisposable
                 HttpStatusCode.NotFound => "Replay API was not found. Check the server address and update the site.",
                 _ => $"Server returned HTTP {(int)response.StatusCode}.",
             };
-            // The status code travels with the exception for callers to inspect.
-            throw new HttpRequestException(message, null, response.StatusCode);
+            throw new HttpRequestException(message);
         }
         // A body of just null also throws.
         return await response.Content.ReadFromJsonAsync<UploadResult>(JsonFiles.Format, token)

@@ -25,10 +25,13 @@ public sealed class ScanEngine(string statePath, Func<string, CancellationToken,
         Action<string>? status, CancellationToken cancel)
     {
         var counts = new Counts();
-        bool sent = false;
-        foreach (var folder in connection.ReplayFolders)
+        MatchTotal? latestMatch = null;
+        string? error = null;
+        ScanResult Result() => new(counts.Queued, counts.Sent,
+            _state.Pending.Count(x => x.Value.Destination == connection.Id), counts.Failed, counts.Latest, latestMatch, error);
+        foreach (var folder in new[] { connection.ReplayFolder })
         {
-            var files = GetFiles(folder, mode, connection.LastScanUtc);
+            var files = GetFiles(folder, mode, connection.WatchSince.UtcDateTime);
             foreach (var file in files)
             {
                 cancel.ThrowIfCancellationRequested();
@@ -51,7 +54,7 @@ public sealed class ScanEngine(string statePath, Func<string, CancellationToken,
                 // avoid decoding again.
                 if (mode == ScanMode.Backfill && cached is not null
                     && cached.Length == file.Length && cached.LastWrite == file.LastWriteTimeUtc.Ticks
-                    && cached.Status is "reset" or "not-watchlist" or "cannot-fetch")
+                    && cached.Status is "ignored" or "cannot-fetch")
                 {
                     result = new DecodeResult(cached.Status, null, null);
                 }
@@ -59,28 +62,30 @@ public sealed class ScanEngine(string statePath, Func<string, CancellationToken,
                 {
                     result = await decode(file.FullName, cancel);
                 }
-                // A retry result is never cached, so the next scan decodes the file again.
-                if (result.Status == "retry")
+                // A waiting result is never cached, so the next scan decodes the file again.
+                if (result.Status == "waiting")
                 {
                     counts.Failed++;
                     continue;
                 }
                 _state.Files[key] = new FileResult(file.Length, file.LastWriteTimeUtc.Ticks, result.Status, result.Report);
-                if (result.Status == "ok")
+                if (result.Status == "ready")
                 {
                     counts.Decoded++;
                     var report = result.Report!;
                     counts.Newest = file.LastWriteTimeUtc > counts.Newest ? file.LastWriteTimeUtc : counts.Newest;
-                    // Backfill records what it decodes but queues nothing for upload.
-                    if (mode != ScanMode.Backfill)
+                    if (counts.Newest == file.LastWriteTimeUtc) counts.Latest = report;
+                    // A delivery already sent is not queued again.
+                    if (!_state.Sent.Contains(Key(connection.Id, report)))
                     {
                         // The key is destination, player and replay, so decoding the same replay
                         // again replaces its queued delivery rather than adding another.
-                        _state.Pending[Key(connection.Destination, report)] = new Delivery(connection.Destination, report);
+                        _state.Pending[Key(connection.Id, report)] = new Delivery(connection.Id, report);
+                        counts.Queued++;
                     }
                     status?.Invoke($"decoded {file.Name}");
                 }
-                else if (result.Status is "reset" or "not-watchlist")
+                else if (result.Status == "ignored")
                 {
                     counts.Skipped++;
                     status?.Invoke($"skipped {file.Name}");
@@ -97,13 +102,13 @@ public sealed class ScanEngine(string statePath, Func<string, CancellationToken,
             // Latest keeps only the pending reports for this destination whose replay matches the
             // newest PlayedAt. Every player's report from that replay stays, and pending
             // deliveries for other destinations are dropped.
-            var latest = _state.Pending.Values.Where(x => x.Destination == connection.Destination)
+            var latest = _state.Pending.Values.Where(x => x.Destination == connection.Id)
                 .OrderByDescending(x => x.Report.PlayedAt).FirstOrDefault()?.Report;
-            foreach (var key in _state.Pending.Where(x => x.Value.Destination != connection.Destination).Select(x => x.Key).ToArray())
+            foreach (var key in _state.Pending.Where(x => x.Value.Destination != connection.Id).Select(x => x.Key).ToArray())
             {
                 _state.Pending.Remove(key);
             }
-            foreach (var key in _state.Pending.Where(x => x.Value.Destination == connection.Destination && (x.Value.Report.ReplayKey != latest?.ReplayKey || mode != ScanMode.Latest)).Select(x => x.Key).ToArray())
+            foreach (var key in _state.Pending.Where(x => x.Value.Destination == connection.Id && (x.Value.Report.ReplayKey != latest?.ReplayKey || mode != ScanMode.Latest)).Select(x => x.Key).ToArray())
             {
                 _state.Pending.Remove(key);
             }
@@ -112,21 +117,22 @@ public sealed class ScanEngine(string statePath, Func<string, CancellationToken,
         if (mode == ScanMode.Latest && _state.Pending.Count == 0)
         {
             Save();
-            return new ScanResult(counts, sent);
+            return Result();
         }
         try
         {
             // Sends oldest first. ToArray takes a snapshot so entries can be removed inside the
             // loop.
-            var pending = _state.Pending.Where(x => x.Value.Destination == connection.Destination).OrderBy(x => x.Value.Report.PlayedAt).ToArray();
+            var pending = _state.Pending.Where(x => x.Value.Destination == connection.Id).OrderBy(x => x.Value.Report.PlayedAt).ToArray();
             foreach (var pair in pending)
             {
-                var result = await send(connection, pair.Value.Report, cancel);
-                if (result.Kind is UploadKind.Sent or UploadKind.AlreadyRecorded)
+                try
                 {
+                    var result = await send(connection, pair.Value.Report, cancel);
                     _state.Pending.Remove(pair.Key);
                     _state.Sent.Add(pair.Key);
-                    if (result.Kind == UploadKind.AlreadyRecorded)
+                    if (pair.Value.Report.ReplayKey == counts.Latest?.ReplayKey) latestMatch = result.Match;
+                    if (result.Unchanged)
                     {
                         // Only the first cached file carrying this replay key is marked
                         // cannot-fetch, so later Latest and Backfill scans skip it.
@@ -135,53 +141,21 @@ public sealed class ScanEngine(string statePath, Func<string, CancellationToken,
                         {
                             _state.Files[current.Key] = current.Value with { Status = "cannot-fetch" };
                         }
+                        counts.Skipped++;
                     }
-                    if (result.Kind == UploadKind.Sent)
+                    else
                     {
                         counts.Sent++;
-                        sent = true;
                     }
-                    else
-                    {
-                        counts.Skipped++;
-                    }
-                    var report = result.Kind == UploadKind.Sent ? $"Sent {result.Sequence}" : "Already recorded";
-                    status?.Invoke($"{report} {result.Summary.BattleTag}");
+                    status?.Invoke($"{(result.Unchanged ? "Already recorded" : "Sent")} {pair.Value.Report.Player}");
                 }
-                else if (result.Kind is UploadKind.Race or UploadKind.ReplayConflict)
+                // A failed upload stops sending and leaves the rest pending; the caller's own
+                // cancellation still throws.
+                catch (Exception failure) when (failure is HttpRequestException or JsonException or NotSupportedException
+                    || failure is OperationCanceledException && !cancel.IsCancellationRequested)
                 {
-                    var current = _state.Files.FirstOrDefault(x => x.Value.Report?.ReplayKey == pair.Value.Report.ReplayKey);
-                    if (current.Key is not null)
-                    {
-                        _state.Files[current.Key] = current.Value with { Status = "cannot-fetch" };
-                    }
-                    _state.Pending.Remove(pair.Key);
-                    counts.Skipped++;
-                    status?.Invoke($"skipped-{(result.Kind == UploadKind.Race ? "race" : "conflict")} {pair.Value.Report.Player.BattleTag}");
-                }
-                else if (result.Kind is UploadKind.Temporary or UploadKind.MatchLocked)
-                {
-                    if (result.Kind == UploadKind.Temporary)
-                    {
-                        var current = _state.Files.FirstOrDefault(x => x.Value.Report?.ReplayKey == pair.Value.Report.ReplayKey);
-                        if (current.Key is not null)
-                        {
-                            _state.Files[current.Key] = current.Value with { Status = "cannot-fetch" };
-                        }
-                        _state.Pending.Remove(pair.Key);
-                        counts.Skipped++;
-                        status?.Invoke($"{result.Message} stored text for {result.Summary.BattleTag}");
-                    }
-                    else
-                    {
-                        counts.Skipped++;
-                        status?.Invoke($"{result.Message} {result.Summary.BattleTag}");
-                    }
-                }
-                else
-                {
-                    counts.Failed++;
-                    status?.Invoke($"waiting {result.Message}");
+                    error = failure.Message;
+                    break;
                 }
             }
         }
@@ -191,7 +165,7 @@ public sealed class ScanEngine(string statePath, Func<string, CancellationToken,
             // kept.
             Save();
         }
-        return new ScanResult(counts, sent);
+        return Result();
     }
 
     private static FileInfo[] GetFiles(string folder, ScanMode mode, DateTime watchSince)
@@ -201,7 +175,7 @@ public sealed class ScanEngine(string statePath, Func<string, CancellationToken,
             // A missing folder yields no files rather than an error.
             return Array.Empty<FileInfo>();
         }
-        // Watch only takes files written at or after the last scan. When no recorded time can be
+        // Watch only takes files written at or after watching was set up. When no recorded time can be
         // read, the write time stands in for it.
         var files = new DirectoryInfo(folder).EnumerateFiles("*.replay").Where(file => file.Exists
             && (mode != ScanMode.Watch || file.LastWriteTimeUtc >= watchSince))
@@ -214,6 +188,13 @@ public sealed class ScanEngine(string statePath, Func<string, CancellationToken,
 
     private static string Key(string destination, Report report) => destination + ":" + report.PlayerKey + ":" + report.ReplayKey;
     private void Save() => JsonFiles.Save(statePath, _state);
+
+    private sealed class Counts
+    {
+        public int Scanned, Decoded, Queued, Sent, Skipped, Failed;
+        public DateTime Newest;
+        public Report? Latest;
+    }
 
     private sealed record FileResult(long Length, long LastWrite, string Status, Report? Report);
     private sealed record Delivery(string Destination, Report Report);

@@ -182,10 +182,10 @@ sealed partial class WatcherForm : Form
         _secret.UseSystemPasswordChar = true;
         _label.Text = _settings.PlayerLabel;
         _label.MaxLength = 50;
-        _label.PlaceholderText = "Optional · defaults to your Fortnite name";
+        _label.AccessibleDescription = "Optional · defaults to your Fortnite name";
         _folder.Text = _settings.ReplayFolder;
-        _endpoint.PlaceholderText = "https://your-server.example";
-        _secret.PlaceholderText = "Replay key from your server";
+        _endpoint.AccessibleDescription = "https://your-server.example";
+        _secret.AccessibleDescription = "Replay key from your server";
         // Start hidden only when the saved settings already form a usable connection. Otherwise
         // the window must show so they can be entered.
         _startInTray = ActiveConnection() != null;
@@ -210,7 +210,7 @@ sealed partial class WatcherForm : Form
             // The 14-second fallback also covers events the watcher missed and folders it could
             // not watch.
             if (!_busy && (_folderChanged || DateTime.UtcNow - _lastScan >= TimeSpan.FromSeconds(14)))
-                await Run(ScanMode.Check);
+                await Run(ScanMode.Watch);
         };
         Shown += (_, _) =>
         {
@@ -245,7 +245,7 @@ sealed partial class WatcherForm : Form
         };
         _save.Click += (_, _) => SaveSettings();
         _latest.Click += async (_, _) => await Run(ScanMode.Latest);
-        _backfill.Click += async (_, _) => await Run(ScanMode.Sync);
+        _backfill.Click += async (_, _) => await Run(ScanMode.Backfill);
         _latestMenu.Click += async (_, _) =>
         {
             // Tray actions open the window first so progress text is visible.
@@ -255,7 +255,7 @@ sealed partial class WatcherForm : Form
         _backfillMenu.Click += async (_, _) =>
         {
             OpenForm();
-            await Run(ScanMode.Sync);
+            await Run(ScanMode.Backfill);
         };
         _browse.Click += (_, _) =>
         {
@@ -269,6 +269,12 @@ sealed partial class WatcherForm : Form
             var connection = ActiveConnection();
             if (connection == null) return;
             var link = new Uri(connection.Endpoint, "/?view=replays");
+            // Mono's shell execute opens no links on Linux; xdg-open opens them in the default browser.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                System.Diagnostics.Process.Start("xdg-open", link.AbsoluteUri);
+                return;
+            }
             // UseShellExecute must be true for a URL to open in the default browser.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(link.AbsoluteUri)
             {
@@ -480,7 +486,7 @@ sealed partial class WatcherForm : Form
         UpdateButtons();
         // Background checks leave the status alone so the 2.2-second timer does not keep
         // overwriting it.
-        if (mode != ScanMode.Check)
+        if (mode != ScanMode.Watch)
             _status.Text = mode == ScanMode.Latest
                 ? "Finding your latest finished match…"
                 : "Scanning saved replays…";
@@ -520,7 +526,7 @@ sealed partial class WatcherForm : Form
                 _status.Text = result.Error + (result.Pending > 0
                     ? " " + result.Pending + " queued."
                     : "");
-            else if (mode == ScanMode.Sync)
+            else if (mode == ScanMode.Backfill)
                 _status.Text = "Backfill finished · " + result.Synced + " synced · " +
                     result.Skipped + " could not be read.";
             else if (mode == ScanMode.Latest && result.Latest == null)
