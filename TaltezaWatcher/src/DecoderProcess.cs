@@ -63,11 +63,11 @@ public sealed class DecoderProcess(string path)
             var version = reader.ReadUInt32();
             if (version >= 7)
             {
-                // From version 7, up to 64 hero entries of 20 bytes follow; 3 heroes skip 60
+                // From version 7, up to 64 version entries of 20 bytes follow; 3 entries skip 60
                 // bytes.
-                var heroes = reader.ReadInt32();
-                if (heroes is < 0 or > 64) return null;
-                stream.Seek(heroes * 20L, SeekOrigin.Current);
+                var entries = reader.ReadInt32();
+                if (entries is < 0 or > 64) return null;
+                stream.Seek(entries * 20L, SeekOrigin.Current);
             }
             stream.Seek(12, SeekOrigin.Current);
             var length = reader.ReadInt32();
