@@ -17,8 +17,8 @@ try
     // Sharing read, write and delete lets the game keep writing or moving the file while it is
     // open here; any resulting IOException is reported as "waiting".
     using var stream = File.Open(args[0], FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-    var (isLive, chunks) = ReadHeaderFlags(stream);
-    if (isLive || chunks == 0)
+    var (isLive, lengthMs) = ReadHeaderFlags(stream);
+    if (isLive || lengthMs == 0)
     {
         Write("waiting", "Fortnite is still recording this match.");
         return;
@@ -61,7 +61,7 @@ void Write(string status, string message, object? report = null) => Console.Writ
 static string? HashId(string type, string? value) => string.IsNullOrWhiteSpace(value) ? null : Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes($"talteza:{type}:{value.Trim().ToLowerInvariant()}")));
 // Compact replay header parse. It reads only the fields needed to skip
 // replays that are still being recorded before full analysis.
-static (bool isLive, uint chunks) ReadHeaderFlags(Stream input)
+static (bool isLive, uint lengthMs) ReadHeaderFlags(Stream input)
 {
     // leaveOpen keeps the stream usable for the checksum and the full analysis that follow.
     using var reader = new BinaryReader(input, Encoding.UTF8, leaveOpen: true);
@@ -78,7 +78,7 @@ static (bool isLive, uint chunks) ReadHeaderFlags(Stream input)
         input.Seek(entries * 20L, SeekOrigin.Current);
     }
 
-    var chunks = reader.ReadUInt32();
+    var lengthMs = reader.ReadUInt32();
     // Two header fields are skipped to reach the name length.
     _ = reader.ReadUInt32();
     _ = reader.ReadUInt32();
@@ -89,5 +89,5 @@ static (bool isLive, uint chunks) ReadHeaderFlags(Stream input)
     // -5 skips 10 bytes, 5 skips 5.
     input.Seek(nameLength < 0 ? -2L * nameLength : nameLength, SeekOrigin.Current);
     var headerFlags = reader.ReadUInt32();
-    return (headerFlags != 0, chunks);
+    return (headerFlags != 0, lengthMs);
 }
